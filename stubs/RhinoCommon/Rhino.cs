@@ -22,9 +22,9 @@ namespace Rhino
         public static bool RunScript(string script, bool echo)
         {
             var words = script.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).Select(w => w.TrimStart('_', '-')).ToArray();
-            var command = words.Length == 0 ? null : Command.Loaded.Find(c => c.EnglishName.Equals(words[0], StringComparison.OrdinalIgnoreCase));
-            var worksession = words.Length > 0 && words[0].Equals("Worksession", StringComparison.OrdinalIgnoreCase);
-            if (command is null && !worksession) return false;
+            if (words.Length == 0) return false;
+            var command = Command.Loaded.Find(c => c.EnglishName.Equals(words[0], StringComparison.OrdinalIgnoreCase));
+            if (command is null && !words[0].Equals("Worksession", StringComparison.OrdinalIgnoreCase)) return false;
             var doc = RhinoDoc.ActiveDoc;
             Result result;
             InCommand++;
