@@ -92,7 +92,7 @@ public sealed class NotifierPlugin : Rhino.PlugIns.PlugIn
         var doc = RhinoDoc.ActiveDoc;
         if (doc is null) { if (documentSerial != 0) { Reset(); documentSerial = 0; } return; }
         // Never query references while Rhino is busy.
-        if (RhinoApp.InCommand != 0) return;      // Never query references while Rhino is busy.
+        if (RhinoApp.InCommand != 0) return;
         // A different document or a save under a new path discards all tracking state.
         if (documentSerial != doc.RuntimeSerialNumber || !StringComparer.OrdinalIgnoreCase.Equals(activePath, doc.Path ?? "")) { Reset(); documentSerial = doc.RuntimeSerialNumber; activePath = doc.Path ?? ""; }
         // The active model is excluded so saving it never shows up as a reference change.
