@@ -5,15 +5,15 @@ using Xunit;
 
 namespace WorksessionNotifier.Tests;
 
-/// <summary>The plug-in's jobs, loaded as Rhino's stand-in loads it and driven by its own timer.</summary>
-public sealed class JobTests : IDisposable
+/// <summary>The plug-in, loaded as Rhino's stand-in loads it and driven by its own timer.</summary>
+public sealed class NotifierPluginTests : IDisposable
 {
     private readonly string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
     private readonly StringWriter output = new();
     private readonly string model, a, b;
     private PlugIn plugIn;
 
-    public JobTests()
+    public NotifierPluginTests()
     {
         (model, a, b) = (Write("model.3dm"), Write("a.3dm"), Write("b.3dm"));
         Console.SetOut(output);
